@@ -146,15 +146,15 @@ public static partial class LinuxStartCheck {
 				}
 				// The buffer is the file size capped at MaxSettingsBytes, so a Language key past
 				// the cap is never seen.
-				var read_buffer = new byte[(int)Math.Min(size, MaxSettingsBytes)];
-				var read_total = 0;
-				while (read_total < read_buffer.Length) {
+				var buffer = new byte[(int)Math.Min(size, MaxSettingsBytes)];
+				var total = 0;
+				while (total < buffer.Length) {
 					nint n;
 					unsafe {
-						fixed (byte* p = read_buffer) {
+						fixed (byte* p = buffer) {
 							// Pinning happens per iteration, and the pointer is offset by
-							// read_total so each read appends after the earlier bytes.
-							n = read(fd, p + read_total, read_buffer.Length - read_total);
+							// total so each read appends after the earlier bytes.
+							n = read(fd, p + total, buffer.Length - total);
 						}
 					}
 					// End of file or an error stops the loop, but the bytes read so far are still
@@ -162,9 +162,9 @@ public static partial class LinuxStartCheck {
 					if (n <= 0) {
 						break;
 					}
-					read_total += (int)n;
+					total += (int)n;
 				}
-				return LanguageInSettings(read_buffer.AsSpan(0, read_total));
+				return LanguageInSettings(buffer.AsSpan(0, total));
 			} finally {
 				// Runs on every path after a successful open, including the early return for an
 				// empty size.
