@@ -29,7 +29,7 @@ public static class WorkingFolder {
         string previous = System.IO.Directory.GetCurrentDirectory();
         // $PWD is not updated by SetCurrentDirectory, so it is switched
         // too, and put back afterwards.
-        string previousPwd = System.Environment.GetEnvironmentVariable("PWD");
+        string? previousPwd = System.Environment.GetEnvironmentVariable("PWD");
 
         try {
             System.IO.Directory.SetCurrentDirectory(folder);
