@@ -171,7 +171,7 @@ public static class OsLanguage
             // returns null.
             var buffer = new byte[64];
             var ok = CFStringGetCString(
-                CFArrayGetValueAtIndex(langs, 0), buffer, (IntPtr)buffer.Length, Utf8);
+                CFArrayGetValueAtIndex(langs, 0), buffer, buffer.Length, Utf8);
             if (ok == 0) return null;
 
             // Cuts the text at the NUL terminator the conversion writes; the whole buffer is used
